@@ -35,8 +35,8 @@ namespace Posmin
         private void LoadAllMasterData()
         {
             // A. 店舗情報（メニュー内容・商品名）をDBから取得
-            localMenuItems = Database.GetItems(Strings.MenuItemType, false, includeDeleted: true);
-            localProdItems = Database.GetItems(Strings.ProdItemType, false, includeDeleted: true);
+            localMenuItems = Database.GetItems(Strings.MenuItemType, false, true);
+            localProdItems = Database.GetItems(Strings.ProdItemType, false, true);
             localStaffs = Database.GetStaffs();
         }
 
@@ -49,6 +49,15 @@ namespace Posmin
             {
                 UpdatePeriodLabel();
                 RefreshData();
+            }
+        }
+
+        private void LstStaffRanking_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (lstStaffRanking.SelectedItem is StaffRanking r)
+            {
+                var staff = localStaffs.FirstOrDefault(s => s.Name == r.Name);
+                if (staff != null) new StaffSalesDetailWindow(staff.Id, staff.Name, targetDate.ToString(Strings.MonthKeyFormat)).ShowDialog();
             }
         }
 

@@ -12,6 +12,9 @@ namespace Posmin
     /// </summary>
     public static class Database
     {
+        // 未会計の予約の支払方法
+        public const string RESERVED = "予約";
+
         // 集中管理定数（データベース名）
         private static string dbFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, AppConstants.DatabaseFile);
 

@@ -101,8 +101,8 @@ namespace Posmin
             TxtTimelineTitle.Text = $"■ {dateStr}の全スタッフ予約状況";
 
             // 商品リストの事前取得
-            _menus = Database.GetItems("MENU", false, true);
-            _optionMenus = Database.GetItems("OPTION", false, true);
+            _menus = Database.GetItems("Menu", false, true);
+            _optionMenus = Database.GetItems("Product", false, true);
 
             // 日次の売上・報酬の算出
             List<Visit> dayVisits = Database.GetVisitsForDate(dateStr);
@@ -139,6 +139,12 @@ namespace Posmin
                 new SalesWindow(_targetDate.ToString("yyyy-MM-dd"), selectedVisit).ShowDialog();
                 LoadReservationData();
             }
+        }
+
+        private void BtnNewSale(object sender, RoutedEventArgs e)
+        {
+            new SalesWindow(_targetDate.ToString("yyyy-MM-dd")).ShowDialog();
+            LoadReservationData();
         }
 
         private void BtnDeleteSelected(object sender, RoutedEventArgs e)
@@ -227,7 +233,7 @@ namespace Posmin
             }
             else if (!DateTime.TryParse(config.EndTime, out configEnd))
             {
-                configEnd = DateTime.Parse("24:00");
+                configEnd = configStart.Date.AddDays(1);
             }
 
             foreach (var staff in staffs)
@@ -544,6 +550,12 @@ namespace Posmin
             }
         }
         
+        private static T FindParent<T>(DependencyObject child, string name) where T : FrameworkElement
+        {
+            while (child != null && !(child is T fe && fe.Name == name)) child = VisualTreeHelper.GetParent(child);
+            return child as T;
+        }
+
         private void PreviewResizeRange(TimeSlot hoverSlot)
         {
             if (_resizingVisit == null || _resizingSlots == null) return;
@@ -729,20 +741,21 @@ namespace Posmin
                     int optionExtraTime = 0;
                     int optionExtraMode = 0;
 
-                    if (name.Contains("("))
+                    if (name.Contains("<%"))
                     {
-                        int start = name.IndexOf("(");
-                        int end = name.IndexOf("分)", start);
+                        int start = name.IndexOf("<%");
+                        int end = name.IndexOf(">", start);
                         if (end > start)
                         {
-                            // The two characters after "(" are skipped, so "カット(+15分)" gives
-                            // lookupName "カット" and inner "15". A "(減)" inside inner switches to
-                            // percentage mode and is stripped before the number is parsed.
+                            // The two characters of "<%" are skipped, so "カット<%500>" gives
+                            // lookupName "カット" and inner "500". A "%" inside inner, as in
+                            // "カット<%10%>", switches to percentage mode and is stripped before the
+                            // number is parsed.
                             string inner = name.Substring(start + 2, end - start - 2);
-                            if (inner.Contains("(減)"))
+                            if (inner.Contains("%"))
                             {
                                 optionExtraMode = 1;
-                                inner = inner.Replace("(減)", "");
+                                inner = inner.Replace("%", "");
                             }
                             int.TryParse(inner, out optionExtraTime);
                             lookupName = name.Substring(0, start);

@@ -33,8 +33,8 @@ namespace Posmin
             List<ReceiptItem> receiptItems = new List<ReceiptItem>();
             if (!string.IsNullOrEmpty(visit.Menu))
             {
-                var methodItems = Database.GetItems("method", false, true);
-                var addItems = Database.GetItems("add", false, true);
+                var methodItems = Database.GetItems("Menu", false, true);
+                var addItems = Database.GetItems("Product", false, true);
 
                 // Empty entries are dropped, so "A,,B" yields two receipt lines.
                 string[] parts = visit.Menu.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries);

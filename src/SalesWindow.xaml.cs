@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Media.Animation;
 
 namespace Posmin
@@ -35,6 +36,8 @@ namespace Posmin
             InitializeComponent();
             targetDate = date;
             this.Title = Texts.SalesWindowTitlePrefix + targetDate + Texts.ParserEnd;
+            // A walk-in sale is timed now: an empty time would not parse on the main timeline.
+            TxtTime.Text = DateTime.Now.ToString(AppConstants.TimeFormat);
             InitializeWindow();
         }
 
@@ -165,6 +168,12 @@ namespace Posmin
 
             ResetTreeViewSelection(TvMenu);
             ResetTreeViewSelection(TvTakeout);
+        }
+
+        private static T? FindAncestor<T>(DependencyObject? current) where T : DependencyObject
+        {
+            while (current != null && current is not T) current = VisualTreeHelper.GetParent(current);
+            return current as T;
         }
 
         private void ResetTreeViewSelection(TreeView tv)

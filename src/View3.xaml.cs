@@ -73,6 +73,12 @@ namespace Posmin
             ResetForm();
         }
 
+        static T FindVisualParent<T>(DependencyObject child) where T : DependencyObject
+        {
+            while (child != null && !(child is T)) child = VisualTreeHelper.GetParent(child);
+            return child as T;
+        }
+
         void DeselectAll()
         {
             foreach (var c in MenuCategories) { c.IsSelected = false; foreach (var i in c.Items) i.IsSelected = false; }
