@@ -262,11 +262,11 @@ namespace Posmin
         {
             // With applyTax the config is read on its own connection before the items query. A
             // rate of 0 or less leaves prices unchanged.
-            double taxMultiplier = 1d;
+            decimal taxMultiplier = 1m;
             if (applyTax) {
                 var config = GetConfig();
                 if (config.TaxRate > AppConstants.Zero) {
-                    taxMultiplier = AppConstants.One + (config.TaxRate / 100d);
+                    taxMultiplier = AppConstants.One + (config.TaxRate / 100m);
                 }
             }
             var list = new List<Item>();

@@ -268,11 +268,14 @@ namespace Posmin
                         DateTime vStart = DateTime.Parse(v.VisitTime);
                         // A visit with no end time occupies one hour, which is two slots.
                         DateTime vEnd = string.IsNullOrEmpty(v.EndTime) ? vStart.AddHours(1) : DateTime.Parse(v.EndTime);
+                        // An end before the start, such as "00:00" after the 23:30 slot, falls on
+                        // the next day.
+                        if (vEnd < vStart) vEnd = vEnd.AddDays(1);
 
                         foreach (var slot in schedule.Slots)
                         {
                             // Slot labels and visit times are parsed as times of day on the same
-                            // date, so the comparisons only hold for bookings within one day.
+                            // date, so a booking past midnight shows only its slots on this day.
                             DateTime slotTime = DateTime.Parse(slot.TimeLabel);
                             if (slotTime >= vStart && slotTime < vEnd)
                             {
@@ -564,6 +567,7 @@ namespace Posmin
             // Moving the mouse back therefore shrinks the preview again.
             DateTime start = DateTime.Parse(_resizingVisit.VisitTime);
             DateTime end = string.IsNullOrEmpty(_resizingVisit.EndTime) ? start.AddHours(1) : DateTime.Parse(_resizingVisit.EndTime);
+            if (end < start) end = end.AddDays(1);
 
             DateTime hoverTime = DateTime.Parse(hoverSlot.TimeLabel);
             DateTime newStart = start;
@@ -581,6 +585,16 @@ namespace Posmin
                 // time plus 30 minutes.
                 DateTime hoverEndTime = hoverTime.AddMinutes(30);
                 if (hoverEndTime > start) newEnd = hoverEndTime;
+            }
+
+            // The range stops at the nearest slot held by another visit, so the saved range never
+            // spans it.
+            foreach (var slot in _resizingSlots)
+            {
+                if (!slot.IsBooked || slot.VisitId == _resizingVisit.Id) continue;
+                DateTime t = DateTime.Parse(slot.TimeLabel);
+                if (t >= end && t < newEnd) newEnd = t;
+                if (t < start && t >= newStart) newStart = t.AddMinutes(30);
             }
 
             foreach (var slot in _resizingSlots)

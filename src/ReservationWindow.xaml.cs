@@ -112,8 +112,16 @@ namespace Posmin
                 // If no staff member is chosen, the reservation is saved with staff 0.
                 if (s != null) sid = s.Id;
                 
+                // A late start slot may leave a combo with nothing selected, and its empty text
+                // does not parse.
+                if (!DateTime.TryParse(st, out DateTime start) || !DateTime.TryParse(et, out DateTime end))
+                {
+                    MessageBox.Show("開始時間と終了時間を選択してください");
+                    return;
+                }
+
                 // 終了時間チェック
-                if (DateTime.Parse(st) >= DateTime.Parse(et))
+                if (start >= end)
                 {
                     // Equal times also end up here, so a saved reservation always spans at least
                     // one slot.

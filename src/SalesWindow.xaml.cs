@@ -399,8 +399,10 @@ namespace Posmin
                     if (input.Contains(Texts.DisplayFormatSeparator))
                     {
                         var parts = input.Split(new[] { Texts.DisplayFormatSeparator }, StringSplitOptions.None);
-                        int.TryParse(parts[0], out finalCustomerId);
-                        if (parts.Length > 1)
+                        // A prefix that is not a number keeps -1, so the typed text is saved by
+                        // name.
+                        if (!int.TryParse(parts[0], out finalCustomerId)) finalCustomerId = -1;
+                        else if (parts.Length > 1)
                         {
                             string rightPart = parts[1];
                             int menuIndex = rightPart.IndexOf(Texts.CustomerMenuSeparator);

@@ -47,7 +47,7 @@ namespace Posmin
         private void MoveUp_Click(object sender, RoutedEventArgs e)
         {
             int i = StaffListBox.SelectedIndex;
-            if (i > 0) // 0番目（システムデフォルト）より上には戻さない
+            if (i > 1) // 0番目（システムデフォルト）より上には戻さない
             {
                 var staff = _staffs[i];
                 _staffs.RemoveAt(i);
@@ -66,8 +66,8 @@ namespace Posmin
         private void MoveDown_Click(object sender, RoutedEventArgs e)
         {
             int i = StaffListBox.SelectedIndex;
-            // -1 (nothing selected) and the last entry are excluded.
-            if (i >= 0 && i < _staffs.Count - 1)
+            // -1 (nothing selected), the system default at 0 and the last entry are excluded.
+            if (i > 0 && i < _staffs.Count - 1)
             {
                 var staff = _staffs[i];
                 _staffs.RemoveAt(i);

@@ -121,7 +121,7 @@ namespace Posmin
             // PREPARE TAX CALCULATION
             ShopConfig config = Database.GetConfig();
             // The tax rate is a percentage. For example, 11 becomes 0.11.
-            double taxMultiplier = config.TaxRate / 100.0;
+            decimal taxMultiplier = config.TaxRate / 100m;
 
             // The cast to int drops the fraction. A price of 999 at 10% gives 1098.9, which is
             // shown as 1098.
