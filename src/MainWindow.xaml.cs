@@ -110,15 +110,15 @@ namespace Posmin
             VList.ItemsSource = dayVisits;
             
             CalculateSales(dayVisits);
-            UpdateMenuTab(dayVisits);
+            UpdateStaffTimeline(dayVisits);
 
             // 月次の売上・報酬の算出
             List<Visit> monthVisits = Database.GetVisitsByMonth(targetMonth);
-            CalculateSalesForPeriod(monthVisits, TxtMonthRevenue, TxtMonthReward, TxtMonthTotal);
+            CalculateSalesForPeriod(monthVisits, TxtMonthMenu, TxtMonthOption, TxtMonthTotal);
 
             // 年次の売上・報酬の算出
             List<Visit> yearVisits = Database.GetVisitsByYear(targetYear);
-            CalculateSalesForPeriod(yearVisits, TxtYearRevenue, TxtYearReward, TxtYearTotal);
+            CalculateSalesForPeriod(yearVisits, TxtYearMenu, TxtYearOption, TxtYearTotal);
         }
         
         private void BtnOpenConfig(object sender, RoutedEventArgs e)
@@ -212,7 +212,7 @@ namespace Posmin
         // ==========================================
         // スタッフ別タイムスケジュール生成
         // ==========================================
-        private void UpdateMenuTab(List<Visit> visits)
+        private void UpdateStaffTimeline(List<Visit> visits)
         {
             List<Staff> staffs = Database.GetStaffs();
             List<StaffSchedule> schedules = new List<StaffSchedule>();
@@ -316,7 +316,7 @@ namespace Posmin
             // Both the header row and the slot columns use the same list, so headers stay aligned
             // with their columns.
             ItemsControlStaff.ItemsSource = schedules;
-            ItemsControlStaffClosed.ItemsSource = schedules;
+            ItemsControlStaffSlots.ItemsSource = schedules;
         }
 
         private void UpdateSlotVisuals(List<TimeSlot> slots)
@@ -428,7 +428,7 @@ namespace Posmin
                         var visits = Database.GetVisitsForDate(dateStr);
                         _resizingVisit = visits.FirstOrDefault(v => v.Id == slot.VisitId);
                         
-                        var staffSchedules = ItemsControlStaffClosed.ItemsSource as List<StaffSchedule>;
+                        var staffSchedules = ItemsControlStaffSlots.ItemsSource as List<StaffSchedule>;
                         if (staffSchedules != null)
                         {
                             var schedule = staffSchedules.FirstOrDefault(s => s.StaffId == slot.StaffId);
@@ -527,8 +527,8 @@ namespace Posmin
                     {
                         // While resizing, the captured border receives every move, so the slot
                         // under the cursor is found by hit-testing the whole timeline.
-                        Point hitPoint = e.GetPosition(ItemsControlStaffClosed);
-                        HitTestResult hitTestResult = VisualTreeHelper.HitTest(ItemsControlStaffClosed, hitPoint);
+                        Point hitPoint = e.GetPosition(ItemsControlStaffSlots);
+                        HitTestResult hitTestResult = VisualTreeHelper.HitTest(ItemsControlStaffSlots, hitPoint);
                         if (hitTestResult != null)
                         {
                             var visualHit = hitTestResult.VisualHit as DependencyObject;
@@ -728,14 +728,14 @@ namespace Posmin
 
         private void CalculateSales(List<Visit> visits)
         {
-            CalculateSalesForPeriod(visits, TxtTodayRevenue, TxtTodayReward, TxtTodayTotal);
+            CalculateSalesForPeriod(visits, TxtTodayMenu, TxtTodayOption, TxtTodayTotal);
         }
 
-        private void CalculateSalesForPeriod(List<Visit> visits, TextBlock txtRevenue, TextBlock txtReward, TextBlock txtTotal)
+        private void CalculateSalesForPeriod(List<Visit> visits, TextBlock txtMenu, TextBlock txtOption, TextBlock txtTotal)
         {
             int totalSales = 0;
-            int revenueSales = 0;
-            int rewardSales = 0;
+            int menuSales = 0;
+            int optionSales = 0;
 
             // 施術金額およびメニュー・オプション売上の集計
             foreach (var v in visits)
@@ -752,8 +752,8 @@ namespace Posmin
                 foreach (var name in items)
                 {
                     string lookupName = name;
-                    int optionExtraTime = 0;
-                    int optionExtraMode = 0;
+                    int discount = 0;
+                    int discountUnit = 0;
 
                     if (name.Contains("<%"))
                     {
@@ -768,10 +768,10 @@ namespace Posmin
                             string inner = name.Substring(start + 2, end - start - 2);
                             if (inner.Contains("%"))
                             {
-                                optionExtraMode = 1;
+                                discountUnit = 1;
                                 inner = inner.Replace("%", "");
                             }
-                            int.TryParse(inner, out optionExtraTime);
+                            int.TryParse(inner, out discount);
                             lookupName = name.Substring(0, start);
                         }
                     }
@@ -780,34 +780,34 @@ namespace Posmin
                     var mItem = _menus.FirstOrDefault(m => m.Name == lookupName);
                     if (mItem != null)
                     {
-                        revenueSales += ApplyExtraTime(mItem.Price, optionExtraTime, optionExtraMode);
+                        menuSales += ApplyDiscount(mItem.Price, discount, discountUnit);
                     }
                     else
                     {
                         var oItem = _optionMenus.FirstOrDefault(o => o.Name == lookupName);
                         if (oItem != null)
                         {
-                            rewardSales += ApplyExtraTime(oItem.Price, optionExtraTime, optionExtraMode);
+                            optionSales += ApplyDiscount(oItem.Price, discount, discountUnit);
                         }
                     }
                 }
             }
 
-            txtRevenue.Text = $"¥{revenueSales:N0}";
-            txtReward.Text = $"¥{rewardSales:N0}";
+            txtMenu.Text = $"¥{menuSales:N0}";
+            txtOption.Text = $"¥{optionSales:N0}";
             txtTotal.Text = $"¥{totalSales:N0}";
         }
 
         /// <summary>
-        /// With mode 1, extraTime is a percentage off: 5000 with 20 gives 5000 * 0.8 = 4000,
-        /// truncated to int. Any other mode subtracts extraTime as a flat amount: 5000 with 15
+        /// With unit 1, discount is a percentage off: 5000 with 20 gives 5000 * 0.8 = 4000,
+        /// truncated to int. Any other unit subtracts discount as a flat amount: 5000 with 15
         /// gives 4985. Zero returns the base price unchanged.
         /// </summary>
-        private int ApplyExtraTime(int basePrice, int extraTime, int mode)
+        private int ApplyDiscount(int basePrice, int discount, int discountUnit)
         {
-            if (extraTime == 0) return basePrice;
-            if (mode != 1) return basePrice - extraTime;
-            return (int)(basePrice * ((100 - extraTime) / 100.0));
+            if (discount == 0) return basePrice;
+            if (discountUnit != 1) return basePrice - discount;
+            return (int)(basePrice * ((100 - discount) / 100.0));
         }
     }
 }
