@@ -261,19 +261,19 @@ namespace Posmin
         private void AddMenuItem(Item item)
         {
             // Subscribe to PropertyChanged to update total
-            item.PropertyChanged += PropertyChanged;
+            item.PropertyChanged += Item_PropertyChanged;
             currentMenu.Add(item);
             UpdateTotal();
         }
 
         private void AddTakeoutItem(Item item)
         {
-            item.PropertyChanged += PropertyChanged;
+            item.PropertyChanged += Item_PropertyChanged;
             takeoutMenu.Add(item);
             UpdateTotal();
         }
 
-        private void PropertyChanged(object? sender, PropertyChangedEventArgs e)
+        private void Item_PropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
            if (e.PropertyName == nameof(Item.FinalPrice)) UpdateTotal();
         }
@@ -282,7 +282,7 @@ namespace Posmin
         {
             if (sender is Button btn && btn.DataContext is Item item)
             {
-                item.PropertyChanged -= PropertyChanged;
+                item.PropertyChanged -= Item_PropertyChanged;
                 currentMenu.Remove(item);
                 UpdateTotal();
             }
@@ -292,7 +292,7 @@ namespace Posmin
         {
             if (sender is Button btn && btn.DataContext is Item item)
             {
-                item.PropertyChanged -= PropertyChanged;
+                item.PropertyChanged -= Item_PropertyChanged;
                 takeoutMenu.Remove(item);
                 UpdateTotal();
             }
@@ -328,13 +328,13 @@ namespace Posmin
 
         private void UpdateTotal()
         {
-            int sum2 = currentMenu.Sum(i => i.FinalPrice);
-            TxtMenuTotal.Text = $"{Texts.CurrencyUnit}{sum2:#,0}";
+            int menuTotal = currentMenu.Sum(i => i.FinalPrice);
+            TxtMenuTotal.Text = $"{Texts.CurrencyUnit}{menuTotal:#,0}";
 
-            int sum4 = takeoutMenu.Sum(i => i.FinalPrice);
-            TxtTakeoutTotal.Text = $"{Texts.CurrencyUnit}{sum4:#,0}";
+            int takeoutTotal = takeoutMenu.Sum(i => i.FinalPrice);
+            TxtTakeoutTotal.Text = $"{Texts.CurrencyUnit}{takeoutTotal:#,0}";
 
-            int grand = sum2 + sum4;
+            int grand = menuTotal + takeoutTotal;
             TxtGrandTotal.Text = $"{Texts.CurrencyUnit}{grand:#,0}";
 
             var conf = Database.GetConfig();
