@@ -33,8 +33,8 @@ namespace Posmin
             List<ReceiptItem> receiptItems = new List<ReceiptItem>();
             if (!string.IsNullOrEmpty(visit.Menu))
             {
-                var methodItems = Database.GetItems("Menu", false, true);
-                var addItems = Database.GetItems("Product", false, true);
+                var menuItems = Database.GetItems("Menu", false, true);
+                var productItems = Database.GetItems("Product", false, true);
 
                 // Empty entries are dropped, so "A,,B" yields two receipt lines.
                 string[] parts = visit.Menu.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries);
@@ -42,8 +42,8 @@ namespace Posmin
                 foreach (var part in parts)
                 {
                     string rawName = part;
-                    int extraDisc = 0;
-                    int extraIsPercent = 0;
+                    int discount = 0;
+                    int discountUnit = 0;
 
                     // A part may end in a discount tag: "<%500>" takes 500 off and "<%10%>" takes
                     // 10 percent off. Without a closing ">", the whole part is used as the name.
@@ -56,30 +56,30 @@ namespace Posmin
                             string discStr = part.Substring(start + 2, end - start - 2);
                             if (discStr.Contains("%"))
                             {
-                                extraIsPercent = 1;
+                                discountUnit = 1;
                                 discStr = discStr.Replace("%", "");
                             }
-                            // An unparsable amount leaves extraDisc at 0. The tag is still cut
+                            // An unparsable amount leaves discount at 0. The tag is still cut
                             // from the name, but no discount applies.
-                            int.TryParse(discStr, out extraDisc);
+                            int.TryParse(discStr, out discount);
                             rawName = part.Substring(0, start);
                         }
                     }
 
-                    // Method items are searched before add items, so a name found in both is
-                    // priced as a method.
-                    var methodItem = methodItems.FirstOrDefault(m => m.Name == rawName);
-                    if (methodItem != null)
+                    // Menu items are searched before products, so a name found in both is
+                    // priced as a menu item.
+                    var menuItem = menuItems.FirstOrDefault(m => m.Name == rawName);
+                    if (menuItem != null)
                     {
-                        int finalPrice = CalculateDiscountedPrice(methodItem.Price, extraDisc, extraIsPercent, config.TaxRate);
+                        int finalPrice = CalculateDiscountedPrice(menuItem.Price, discount, discountUnit, config.TaxRate);
                         receiptItems.Add(new ReceiptItem { Name = part, Price = finalPrice }); // 表示名はパートをそのまま保持（割引表記あり）
                     }
                     else
                     {
-                        var addItem = addItems.FirstOrDefault(a => a.Name == rawName);
-                        if (addItem != null)
+                        var productItem = productItems.FirstOrDefault(a => a.Name == rawName);
+                        if (productItem != null)
                         {
-                            int finalPrice = CalculateDiscountedPrice(addItem.Price, extraDisc, extraIsPercent, config.TaxRate);
+                            int finalPrice = CalculateDiscountedPrice(productItem.Price, discount, discountUnit, config.TaxRate);
                             receiptItems.Add(new ReceiptItem { Name = part, Price = finalPrice });
                         }
                         else
@@ -118,13 +118,13 @@ namespace Posmin
         /// 500 into 4,500. A zero or negative discount leaves the price unchanged, and the result
         /// is truncated toward zero.
         /// </summary>
-        private int CalculateDiscountedPrice(int originalPrice, int extraDisc, int extraIsPercent, int configTaxRate)
+        private int CalculateDiscountedPrice(int originalPrice, int discount, int discountUnit, int configTaxRate)
         {
             double sPrice = originalPrice;
-            if (extraDisc > 0)
+            if (discount > 0)
             {
-                if (extraIsPercent == 1) sPrice = sPrice * (100 - extraDisc) / 100.0;
-                else sPrice -= extraDisc;
+                if (discountUnit == 1) sPrice = sPrice * (100 - discount) / 100.0;
+                else sPrice -= discount;
             }
             return (int)sPrice;
         }
