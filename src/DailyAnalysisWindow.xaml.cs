@@ -73,28 +73,28 @@ namespace Posmin
                         foreach (var part in parts)
                         {
                             string pName = part;
-                            int r = 0;
-                            int d = 0;
+                            int discount = 0;
+                            int discountUnit = 0;
                             
-                            if (part.Contains(Settings.PctMarker))
+                            if (part.Contains(Settings.DiscountMarker))
                             {
-                                int idx = part.IndexOf(Settings.PctMarker);
-                                int endIdx = part.IndexOf(Settings.PctSuffix, idx);
+                                int idx = part.IndexOf(Settings.DiscountMarker);
+                                int endIdx = part.IndexOf(Settings.DiscountSuffix, idx);
                                 // If the suffix is missing, the whole part stays the name and is
                                 // priced at full price.
                                 if (endIdx > idx)
                                 {
-                                    // The +2 skips the marker, so this assumes Settings.PctMarker
-                                    // is two characters long.
-                                    string rateStr = part.Substring(idx + 2, endIdx - idx - 2);
-                                    if (rateStr.Contains("%"))
+                                    // The +2 skips the marker, so this assumes
+                                    // Settings.DiscountMarker is two characters long.
+                                    string discountStr = part.Substring(idx + 2, endIdx - idx - 2);
+                                    if (discountStr.Contains("%"))
                                     {
-                                        d = 1;
-                                        rateStr = rateStr.Replace("%", "");
+                                        discountUnit = 1;
+                                        discountStr = discountStr.Replace("%", "");
                                     }
-                                    // If parsing fails, r stays 0 and CalcPrice returns the full
-                                    // price.
-                                    int.TryParse(rateStr, out r);
+                                    // If parsing fails, discount stays 0 and CalcPrice returns
+                                    // the full price.
+                                    int.TryParse(discountStr, out discount);
                                     pName = part.Substring(0, idx);
                                 }
                             }
@@ -102,11 +102,11 @@ namespace Posmin
                             // Menu items are checked first, so a name in both lists counts as
                             // menu.
                             var mItem = _menuItems.FirstOrDefault(m => m.Name == pName);
-                            if (mItem != null) mSales += CalcPrice(mItem.Price, r, d);
+                            if (mItem != null) mSales += CalcPrice(mItem.Price, discount, discountUnit);
                             else
                             {
                                 var pItem = _prodItems.FirstOrDefault(p => p.Name == pName);
-                                if (pItem != null) pSales += CalcPrice(pItem.Price, r, d);
+                                if (pItem != null) pSales += CalcPrice(pItem.Price, discount, discountUnit);
                             }
                         }
                     }

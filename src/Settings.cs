@@ -14,7 +14,7 @@ namespace Posmin
 
         // Menu 文字列の区切りと値引きタグ（SalesWindow が書き込む形）
         public const string Separator = ",";
-        public const string PctMarker = "<%";
-        public const string PctSuffix = ">";
+        public const string DiscountMarker = "<%";
+        public const string DiscountSuffix = ">";
     }
 }

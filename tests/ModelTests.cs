@@ -21,7 +21,7 @@ namespace Posmin.Tests
             string written = string.Join(Texts.ItemSeparator, "カット" + Texts.ParserStart + 500 + Texts.ParserEnd, "カラー" + Texts.ParserStart + 10 + Texts.IndicatorRateEnd);
             Assert.Equal("カット<%500>,カラー<%10%>", written);
             Assert.Equal((",", "<%", ">", "%"), (Strings.ComboDelimiter, Strings.DiscountOpenParenthPart, Strings.DiscountCloseParenthPart, Strings.DiscountPercentPart));
-            Assert.Equal((",", "<%", ">"), (Settings.Separator, Settings.PctMarker, Settings.PctSuffix));
+            Assert.Equal((",", "<%", ">"), (Settings.Separator, Settings.DiscountMarker, Settings.DiscountSuffix));
             Assert.Equal(("Menu", "Product"), (Texts.ItemTypeMenu, Texts.ItemTypeTakeOut));
             Assert.Equal((Texts.ItemTypeMenu, Texts.ItemTypeTakeOut), (Strings.MenuItemType, Strings.ProdItemType));
             Assert.Equal((Texts.ItemTypeMenu, Texts.ItemTypeTakeOut), (Settings.CatMenu, Settings.CatProd));
