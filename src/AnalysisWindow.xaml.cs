@@ -221,11 +221,11 @@ namespace Posmin
             }
 
             // フォーマット
-            txtTotalAmount.Text = Strings.PriceFormat + $"{totalSales:#,0}";
-            txtOtherAmount.Text = Strings.PriceFormat + $"{otherPaymentAmount:#,0}";
-            txtPayPayAmount.Text = Strings.PriceFormat + $"{paypayAmount:#,0}";
-            txtMenuAmount.Text = Strings.PriceFormat + $"{totalMenuSales:#,0}";
-            txtProdAmount.Text = Strings.PriceFormat + $"{totalProducts:#,0}";
+            txtTotalAmount.Text = Strings.PricePrefix + $"{totalSales:#,0}";
+            txtOtherAmount.Text = Strings.PricePrefix + $"{otherPaymentAmount:#,0}";
+            txtPayPayAmount.Text = Strings.PricePrefix + $"{paypayAmount:#,0}";
+            txtMenuAmount.Text = Strings.PricePrefix + $"{totalMenuSales:#,0}";
+            txtProdAmount.Text = Strings.PricePrefix + $"{totalProducts:#,0}";
             txtVisitors.Text = visitCount + Strings.VisitorUnit;
             
             if (visitCount > 0)

@@ -10,9 +10,6 @@ namespace Posmin
         public const string SqliteConnectionPrefix = "Data Source=";
 
         // 汎用値
-        public const int Zero = 0;
-        public const int One = 1;
-        public const int DefaultInt = 0;
         public const string EmptyString = "";
         public const string PercentWildcard = "%";
         public const string TimeFormat = "HH:mm";
@@ -39,7 +36,7 @@ namespace Posmin
         public const string SqlAlterCustomersAddAddress = "ALTER TABLE customers ADD COLUMN Address TEXT;";
         public const string SqlAlterCustomersAddEmail = "ALTER TABLE customers ADD COLUMN Email TEXT;";
         public const string SqlCreateItemsTable = "CREATE TABLE IF NOT EXISTS items (id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT NOT NULL, Price INTEGER NOT NULL, Type TEXT NOT NULL, Category TEXT, SortOrder INTEGER DEFAULT 0);";
-        public const string SqlAlterItemsAddIsActive1 = "ALTER TABLE items ADD COLUMN IsActive INTEGER DEFAULT 1;";
+        public const string SqlAlterItemsAddIsActive = "ALTER TABLE items ADD COLUMN IsActive INTEGER DEFAULT 1;";
         public const string SqlCreateVisitsTable = "CREATE TABLE IF NOT EXISTS visits (id INTEGER PRIMARY KEY AUTOINCREMENT, CustomerId INTEGER, StaffId INTEGER DEFAULT 0, VisitDate TEXT, VisitTime TEXT, EndTime TEXT, Menu TEXT, Price INTEGER DEFAULT 0, MenuSales INTEGER DEFAULT 0, ProductSales INTEGER DEFAULT 0, PaymentMethod TEXT);";
         public const string SqlCreateConfigTable = "CREATE TABLE IF NOT EXISTS config (id INTEGER PRIMARY KEY, ShopName TEXT, Address TEXT, Phone TEXT, TaxRate INTEGER, ReceiptMessage TEXT);";
         public const string SqlAlterConfigAddBackupPath = "ALTER TABLE config ADD COLUMN BackupPath TEXT;";

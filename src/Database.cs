@@ -56,7 +56,7 @@ namespace Posmin
                 try { var c = conn.CreateCommand(); c.CommandText = AppConstants.SqlAlterCustomersAddEmail; c.ExecuteNonQuery(); } catch { }
                 cmd.CommandText = AppConstants.SqlCreateItemsTable;
                 cmd.ExecuteNonQuery();
-                try { var c = conn.CreateCommand(); c.CommandText = AppConstants.SqlAlterItemsAddIsActive1; c.ExecuteNonQuery(); } catch { }
+                try { var c = conn.CreateCommand(); c.CommandText = AppConstants.SqlAlterItemsAddIsActive; c.ExecuteNonQuery(); } catch { }
                 cmd.CommandText = AppConstants.SqlCreateVisitsTable;
                 cmd.ExecuteNonQuery();
                 cmd.CommandText = AppConstants.SqlCreateConfigTable;
@@ -265,8 +265,8 @@ namespace Posmin
             decimal taxMultiplier = 1m;
             if (applyTax) {
                 var config = GetConfig();
-                if (config.TaxRate > AppConstants.Zero) {
-                    taxMultiplier = AppConstants.One + (config.TaxRate / 100m);
+                if (config.TaxRate > 0) {
+                    taxMultiplier = 1 + (config.TaxRate / 100m);
                 }
             }
             var list = new List<Item>();
@@ -284,12 +284,12 @@ namespace Posmin
                     {
                         var item = new Item { Id = int.Parse(r["id"].ToString()), Name = r["Name"].ToString(), Price = int.Parse(r["Price"].ToString()), Type = r["Type"].ToString(), Category = r["Category"] is DBNull ? AppConstants.EmptyString : r["Category"].ToString() };
                         // An unreadable or NULL IsActive counts as active.
-                        try { item.IsActive = int.Parse(r["IsActive"].ToString()) == AppConstants.One; } catch { item.IsActive = true; }
+                        try { item.IsActive = int.Parse(r["IsActive"].ToString()) == 1; } catch { item.IsActive = true; }
                         // Stored prices are tax-exclusive and tax is added on read, truncated
                         // toward zero. At TaxRate 10 the multiplier is 1.1, so 1000 reads as 1100
                         // and 999 reads as 1098 (1098.9 truncated). Pass applyTax false wherever a
                         // price will be written back, or tax is added twice.
-                        if (applyTax && taxMultiplier > AppConstants.One) item.Price = (int)(item.Price * taxMultiplier);
+                        if (applyTax && taxMultiplier > 1) item.Price = (int)(item.Price * taxMultiplier);
                         list.Add(item);
                     }
                 }
@@ -304,7 +304,7 @@ namespace Posmin
                 conn.Open();
                 var cmd = new SqliteCommand(AppConstants.SqlInsertOrReplaceItem, conn);
                 cmd.Parameters.AddWithValue("@n", n); cmd.Parameters.AddWithValue("@p", p); cmd.Parameters.AddWithValue("@t", t); 
-                cmd.Parameters.AddWithValue("@c", c ?? AppConstants.EmptyString); cmd.Parameters.AddWithValue("@a", isActive ? AppConstants.One : AppConstants.Zero);
+                cmd.Parameters.AddWithValue("@c", c ?? AppConstants.EmptyString); cmd.Parameters.AddWithValue("@a", isActive ? 1 : 0);
                 cmd.ExecuteNonQuery();
             }
         }
@@ -316,7 +316,7 @@ namespace Posmin
                 conn.Open();
                 var cmd = new SqliteCommand(AppConstants.SqlUpdateItemById, conn);
                 cmd.Parameters.AddWithValue("@n", n); cmd.Parameters.AddWithValue("@p", p); cmd.Parameters.AddWithValue("@t", t);
-                cmd.Parameters.AddWithValue("@c", c ?? AppConstants.EmptyString); cmd.Parameters.AddWithValue("@a", isActive ? AppConstants.One : AppConstants.Zero); cmd.Parameters.AddWithValue("@id", id);
+                cmd.Parameters.AddWithValue("@c", c ?? AppConstants.EmptyString); cmd.Parameters.AddWithValue("@a", isActive ? 1 : 0); cmd.Parameters.AddWithValue("@id", id);
                 cmd.ExecuteNonQuery();
             }
         }
@@ -362,7 +362,7 @@ namespace Posmin
                     delCmd.Parameters.AddWithValue("@t", type);
                     delCmd.ExecuteNonQuery();
 
-                    for (int i = AppConstants.DefaultInt; i < categories.Count; i++)
+                    for (int i = 0; i < categories.Count; i++)
                     {
                         var cmd = new SqliteCommand(AppConstants.SqlInsertCatOrder, conn, trans);
                         cmd.Parameters.AddWithValue("@n", categories[i]);
@@ -385,7 +385,7 @@ namespace Posmin
                 conn.Open();
                 using (var trans = conn.BeginTransaction())
                 {
-                    for (int i = AppConstants.DefaultInt; i < items.Count; i++)
+                    for (int i = 0; i < items.Count; i++)
                     {
                         var cmd = new SqliteCommand(AppConstants.SqlUpdateItemSortOrderById, conn, trans);
                         cmd.Parameters.AddWithValue("@o", i);
@@ -443,7 +443,7 @@ namespace Posmin
                 {
                     // Same rule as items: index becomes SortOrder, and staff left out of the list
                     // are untouched.
-                    for (int i = AppConstants.DefaultInt; i < staffs.Count; i++)
+                    for (int i = 0; i < staffs.Count; i++)
                     {
                         var cmd = new SqliteCommand(AppConstants.SqlUpdateStaffSortOrderById, conn, trans);
                         cmd.Parameters.AddWithValue("@o", i);
@@ -591,8 +591,8 @@ namespace Posmin
                         // unreadable.
                         try { v.EndTime = r[AppConstants.VisitColEndTime].ToString(); } catch { v.EndTime = AppConstants.EmptyString; }
                         try { v.PaymentMethod = r[AppConstants.VisitColPaymentMethod] is DBNull ? AppConstants.PayMethodCash : r[AppConstants.VisitColPaymentMethod].ToString(); } catch { v.PaymentMethod = AppConstants.PayMethodCash; }
-                        try { v.MenuSales = r[AppConstants.VisitColMenuSales] is DBNull ? AppConstants.DefaultInt : int.Parse(r[AppConstants.VisitColMenuSales].ToString()); } catch { v.MenuSales = AppConstants.DefaultInt; }
-                        try { v.ProdSales = r[AppConstants.VisitColProductSales] is DBNull ? AppConstants.DefaultInt : int.Parse(r[AppConstants.VisitColProductSales].ToString()); } catch { v.ProdSales = AppConstants.DefaultInt; }
+                        try { v.MenuSales = r[AppConstants.VisitColMenuSales] is DBNull ? 0 : int.Parse(r[AppConstants.VisitColMenuSales].ToString()); } catch { v.MenuSales = 0; }
+                        try { v.ProdSales = r[AppConstants.VisitColProductSales] is DBNull ? 0 : int.Parse(r[AppConstants.VisitColProductSales].ToString()); } catch { v.ProdSales = 0; }
 
                         list.Add(v);
                     }

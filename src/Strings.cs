@@ -43,7 +43,7 @@ namespace Posmin
         // 表示
         public const string UnknownStaffName = "指名なし";
         public const string InactiveStaffName = "削除済みスタッフ";
-        public const string PriceFormat = "¥";
+        public const string PricePrefix = "¥";
         public const string VisitorUnit = " 人";
         public const string AveragePrefix = "¥";
         public const string NoAverage = "-";
