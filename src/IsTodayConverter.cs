@@ -116,7 +116,7 @@ public class Item : System.ComponentModel.INotifyPropertyChanged
         get => field; set { field = value; OnPropertyChanged("IsSelected"); }
     } = false;
 
-    // ★値引き用のプロパティ
+    // 値引き用のプロパティ
     public int Discount
     {
         get => field; set
@@ -171,14 +171,14 @@ public class Item : System.ComponentModel.INotifyPropertyChanged
     /// </summary>
     public System.Windows.Media.Brush DisplayForeground => IsActive ? System.Windows.Media.Brushes.Black : System.Windows.Media.Brushes.Gray;
     public double CardOpacity => IsActive ? 1.0 : 0.5;
-    // ★ 追加: アイコンのデータ (PathGeometry)
+    // アイコンのデータ (PathGeometry)
     public string ActionIconData => IsActive
         ? "M11 17a1 1 0 0 0 1.447.894l4-2A1 1 0 0 0 17 15V9.236a1 1 0 0 0-1.447-.894l-4 2a1 1 0 0 0-.553.894V17zM15.211 6.276a1 1 0 0 0 0-1.788l-4.764-2.382a1 1 0 0 0-.894 0L4.789 4.488a1 1 0 0 0 0 1.788l4.764 2.382a1 1 0 0 0 .894 0l4.764-2.382zM4.447 8.342A1 1 0 0 0 3 9.236V15a1 1 0 0 0 .553.894l4 2A1 1 0 0 0 9 17v-5.764a1 1 0 0 0-.553-.894l-4-2z"
         : "M7.06 3.59L8.34 2.31 3.59 7.06 2.31 5.78 1.76 3.59 3.59 1.76 5.78 2.31 7.06 3.59ZM22.24 7.06L17.49 2.31 16.21 3.59 17.49 5.78 19.68 7.06 21.51 22.24 22.24 21.51Z";
-    // ★ 追加: 色 (有効=灰, 無効=緑)
+    // 色 (有効=灰, 無効=緑)
     public System.Windows.Media.Brush ActionIconColor => IsActive ? System.Windows.Media.Brushes.LightGray : System.Windows.Media.Brushes.LimeGreen;
 
-    // ★ 追加: ツールチップ
+    // ツールチップ
     public string ActionTooltip => IsActive ? "クリックで無効化（削除）" : "クリックで有効化（復活）";
     #region プロパティ変更通知メソッド
 
@@ -200,7 +200,7 @@ public class Item : System.ComponentModel.INotifyPropertyChanged
 /// </summary>
 public class TimeSlot : System.ComponentModel.INotifyPropertyChanged
 {
-    public string TimeLabel { get => field; set => field = value; } = "";
+    public string TimeLabel { get; set; } = "";
     public string CustomerName
     {
         get => field; set
@@ -243,7 +243,7 @@ public class TimeSlot : System.ComponentModel.INotifyPropertyChanged
     public int StaffId { get => field; set { field = value; OnPropertyChanged("StaffId"); } }
     public int VisitId { get => field; set { field = value; OnPropertyChanged("VisitId"); } }
 
-    // おまけ: 表示用テキスト（空なら空文字、あるなら客名）
+    // 表示用テキスト（空なら空文字、あるなら客名）
     public string DisplayInfo => (IsBooked && !string.IsNullOrEmpty(CustomerName)) ? CustomerName : "";
     /// <summary>
     /// These layout values are held as text, e.g. "0.5" for the border thickness.
@@ -270,19 +270,19 @@ public class TimeSlot : System.ComponentModel.INotifyPropertyChanged
 /// </summary>
 public class StaffSchedule
 {
-    public int StaffId { get => field; set { field = value; } }
-    public string StaffName { get => field; set { field = value; } } = "";
+    public int StaffId { get; set; }
+    public string StaffName { get; set; } = "";
 
     // この人の予定表
-    public List<TimeSlot> Slots { get => field; set { field = value; } } = [];
+    public List<TimeSlot> Slots { get; set; } = [];
 }
 /// <summary>
 /// カテゴリー別のアイテム集合
 /// </summary>
 public class CategoryGroup : System.ComponentModel.INotifyPropertyChanged
 {
-    public string CategoryName { get => field; set { field = value; } } = "";    // Category
-    public List<Item> Items { get => field; set { field = value; } } = [];  // カテゴリ内の商品リスト
+    public string CategoryName { get; set; } = "";    // Category
+    public List<Item> Items { get; set; } = [];  // カテゴリ内の商品リスト
 
     public bool IsSelected
     {
@@ -310,20 +310,20 @@ public class CategoryGroup : System.ComponentModel.INotifyPropertyChanged
 /// </summary>
 public class ShopConfig
 {
-    public string ShopName { get => field; set => field = value; } = "";
-    public string Address { get => field; set => field = value; } = "";
-    public string Phone { get => field; set => field = value; } = "";
+    public string ShopName { get; set; } = "";
+    public string Address { get; set; } = "";
+    public string Phone { get; set; } = "";
     /// <summary>
     /// This is a whole-number percentage, so the default 10 means 10%.
     /// </summary>
-    public int TaxRate { get => field; set => field = value; } = 10; // デフォルト10%
-    public string ReceiptMessage { get => field; set => field = value; } = "";
+    public int TaxRate { get; set; } = 10; // デフォルト10%
+    public string ReceiptMessage { get; set; } = "";
     /// <summary>
     /// Opening and closing times are kept as "HH:mm" text; the defaults are 09:00 and 21:00.
     /// </summary>
-    public string StartTime { get => field; set => field = value; } = "09:00";
-    public string EndTime { get => field; set => field = value; } = "21:00";
-    public string BackupPath { get => field; set => field = value; } = "";
+    public string StartTime { get; set; } = "09:00";
+    public string EndTime { get; set; } = "21:00";
+    public string BackupPath { get; set; } = "";
     public string LicenseKey { get => field; set => field = value; } = "";
 }
 
