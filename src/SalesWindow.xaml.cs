@@ -61,7 +61,7 @@ namespace Posmin
             if (!string.IsNullOrEmpty(visit.Menu))
             {
                 var items = Database.GetItems(Texts.ItemTypeMenu, false, true);
-                var sets = Database.GetItems(Texts.ItemTypeTakeOut, false, true);
+                var takeouts = Database.GetItems(Texts.ItemTypeTakeOut, false, true);
 
                 // Reverses the format BtnSave_Click writes: entries joined by ItemSeparator, each
                 // a name plus an optional bracketed discount.
@@ -100,8 +100,8 @@ namespace Posmin
                     if (matchMenu != null) AddMenuItem(new Item { Id = matchMenu.Id, Name = matchMenu.Name, Price = matchMenu.Price, Type = Texts.ItemTypeMenu, Discount = d, DiscountUnit = du });
                     else
                     {
-                        var matchSet = sets.FirstOrDefault(i => i.Name == cleanName);
-                        if (matchSet != null) AddTakeoutItem(new Item { Id = matchSet.Id, Name = matchSet.Name, Price = matchSet.Price, Type = Texts.ItemTypeTakeOut, Discount = d, DiscountUnit = du });
+                        var matchTakeout = takeouts.FirstOrDefault(i => i.Name == cleanName);
+                        if (matchTakeout != null) AddTakeoutItem(new Item { Id = matchTakeout.Id, Name = matchTakeout.Name, Price = matchTakeout.Price, Type = Texts.ItemTypeTakeOut, Discount = d, DiscountUnit = du });
                     }
                 }
             }
